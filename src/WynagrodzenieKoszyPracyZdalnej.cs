@@ -1,0 +1,104 @@
+using System;
+using System.Linq;
+using Soneta.Business;
+using Soneta.Kadry;
+using Soneta.Place;
+using Soneta.Business.App;
+using Soneta.Types;
+using Soneta.Kalend;
+using Soneta.Tools;
+using Soneta.Core;
+using Soneta.Business.UI;
+using Soneta.Core.Extensions;
+using Soneta.Kasa;
+using Soneta.Kasa.Extensions;
+namespace dorbenor.skladnikiplac
+{
+    /// <summary>
+    /// Remote-work allowance: the monthly base minus pay for cut days, computed separately for each
+    /// history record that overlaps the list period.
+    /// </summary>
+    public class WynagrodzenieKoszyPracyZdalnej
+    {
+        public static void WyliczKosztyPracyZdalnej(ref WypSkladnik skladnik, WypElementDodatek element)
+        {
+
+
+
+            DoubleCy wynagrodzeniezasem = DoubleCy.Zero;
+
+            foreach (PracHistoria historia in element.Pracownik.Historia.Where(x => x.Aktualnosc.IsIntersected(element.OkresListy)))
+            {
+
+
+                // The period is clipped to the overlap of the history record and the list period;
+                // an empty start is treated as the list start.
+                FromTo okres = element.OkresListy;
+
+                if (historia.Aktualnosc.From > element.OkresListy.From)
+                    okres = new FromTo(historia.Aktualnosc.From, okres.To);
+                if (historia.Aktualnosc.From < element.OkresListy.From || historia.Aktualnosc.From == Date.Empty)
+                    okres = new FromTo(element.OkresListy.From, okres.To);
+                if (historia.Aktualnosc.To < element.OkresListy.To)
+                    okres = new FromTo(okres.From, historia.Aktualnosc.To);
+                if (historia.Aktualnosc.To > element.OkresListy.To)
+                    okres = new FromTo(okres.From, element.OkresListy.To);
+
+
+
+
+
+
+                Time czasPracyZdalnejWyciety = Time.Zero;
+                KalkulatorPlanu kalkPlanu = new KalkulatorPlanu(element.Pracownik);
+                kalkPlanu.LoadOkres(okres);
+                foreach (Date dzien in okres)
+                    if (kalkPlanu[dzien].Definicja.Typ == TypDnia.Pracy)
+                    {
+                        if (!element.Pracownik[dzien].Etat.Okres.Contains(dzien))
+                        {
+                            // Each cut day counts 480 minutes (8 h) times the working-time
+                            // fraction. Example: fraction 0.5 gives 240 minutes.
+                            double wyciety = 480 * historia.Etat.Zaszeregowanie.Wymiar.Value;
+                            czasPracyZdalnejWyciety += new Time((int)wyciety);
+                        }
+                        else if (!element.Okres.Contains(dzien))
+                        {
+                            double wyciety = 480 * historia.Etat.Zaszeregowanie.Wymiar.Value;
+                            czasPracyZdalnejWyciety += new Time((int)wyciety);
+                        }
+                        else
+                        {
+                            // Every absence on the day adds a full day's cut, so two absences on
+                            // one day cut two days.
+                            foreach (Nieobecnosc absence in element.Pracownik.Czasy.KalkPracy.Nieobecnosci(new FromTo(dzien, dzien), true))
+                            {
+
+                                if (absence != null)
+                                {
+                                    double wyciety = 480 * historia.Etat.Zaszeregowanie.Wymiar.Value;
+                                    czasPracyZdalnejWyciety += new Time((int)wyciety);
+
+                                }
+                            }
+                        }
+                    }
+
+
+                // The norm covers only the clipped period, so each history record gets its own
+                // hourly rate.
+                Time normaZdalnej = KalkulatorKodeksowy.Norma(okres).Czas * historia.Etat.Zaszeregowanie.Wymiar.Value;
+                decimal stawka = element.DodHistoria.Podstawa.Value / (decimal)normaZdalnej.TotalHours;
+                wynagrodzeniezasem += stawka * czasPracyZdalnejWyciety;
+
+                }
+
+            // The remainder after deducting pay for cut time becomes the component base.
+            skladnik.Podstawa1 = element.DodHistoria.Podstawa.Value - (DoubleCy)wynagrodzeniezasem;
+
+        }
+
+    }
+
+
+}
