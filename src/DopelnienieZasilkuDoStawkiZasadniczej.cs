@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static Soneta.Place.PlaceModule;
-using static dorbenor.skladnikiplac.Utils;
 using Enum = dorbenor.skladnikiplac.Utils.Enum;
 
 namespace dorbenor.skladnikiplac
