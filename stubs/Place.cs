@@ -16,7 +16,7 @@ namespace Soneta.Place
 
     public enum RodzajSkładnikaWypłaty { Zwykły, DniWolneUrlopowe, DzieńWolnyUrlopowy }
 
-    public enum TypPodstawyZasilku { Wynagrodzenie_GsW, Wartosc, Brutto }
+    public enum TypPodstawyZasilku { Brak, Wartosc, Brutto, Wynagrodzenie_GsW }
 
     public class PlaceModule
     {
