@@ -12,7 +12,7 @@ namespace Soneta.Kadry
 {
     public enum PłećOsoby { Kobieta, Mężczyzna }
 
-    public enum StNiepełnosprawności { Brak, Lekkiego, Umiarkowanego, Znacznego }
+    public enum StNiepełnosprawności { Brak, Lekkiego, Umiarkowanego }
 
     public enum RodzajeObnizeniaPodstawZUS { Brak, Dochody }
 

@@ -16,7 +16,7 @@ namespace Soneta.Kalend
 
     public enum TypNieobecnosci { Inna, UrlopZasilkowy, UrlopOjcowski, UrlopRodzicielski5, Zwolnienie_chorobowe }
 
-    public enum RozliczenieUrlopuMacierzyńskiego { Brak, Macierzyński, Rodzicielski }
+    public enum RozliczenieUrlopuMacierzyńskiego { Brak, Macierzyński }
 
     public class KalendModule
     {

@@ -12,7 +12,7 @@ namespace Soneta.Place
 {
     public enum StanStornaElementu { Brak, Storno, Kontrastorno }
 
-    public enum RodzajŹródłaWypłaty { Składnik, Dodatek, Nieobecność }
+    public enum RodzajŹródłaWypłaty { Składnik, Dodatek }
 
     public enum RodzajSkładnikaWypłaty { Zwykły, DniWolneUrlopowe, DzieńWolnyUrlopowy }
 
