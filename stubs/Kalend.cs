@@ -259,9 +259,16 @@ namespace Soneta.Kalend._Pracownik
             }
         }
 
-        public Odchylki Odchylka => new(
-            Dni().Aggregate(Time.Zero, (czas, d) => d.praca > d.plan ? czas + (d.praca - d.plan) : czas),
-            Dni().Aggregate(Time.Zero, (czas, d) => d.praca < d.plan ? czas + (d.plan - d.praca) : czas));
+        public Odchylki Odchylka
+        {
+            get
+            {
+                var dni = Dni().ToArray();
+                return new Odchylki(
+                    dni.Aggregate(Time.Zero, (czas, d) => d.praca > d.plan ? czas + (d.praca - d.plan) : czas),
+                    dni.Aggregate(Time.Zero, (czas, d) => d.praca < d.plan ? czas + (d.plan - d.praca) : czas));
+            }
+        }
 
         private IEnumerable<(Time praca, Time plan)> Dni()
         {
