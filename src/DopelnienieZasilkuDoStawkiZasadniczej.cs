@@ -206,7 +206,7 @@ namespace dorbenor.skladnikiplac
                 if (dziecko != null)
                 {
                     int przyslugujaca = LiczbaPrzyslugujacychDniWyrownaniaNaDziecko.Value;
-                    var dopelnienia = DopelnieniaWszystkieBazaDanych().Union(DopelnieniaAktualnaWyplata());
+                    var dopelnienia = DopelnieniaWszystkieBazaDanych().Union(DopelnieniaAktualnaWyplata()).Where(e => e.Okres.To < _okres.From);
                     int wyplacona = 0;
 #pragma warning disable CA1829 // Użyj właściwości Length/Count zamiast wywołania metody Count
                     foreach (var dopelnienie in dopelnienia)
@@ -249,9 +249,9 @@ namespace dorbenor.skladnikiplac
 
                     // Intersects each leave for this child with the earlier range and adds up the
                     // days. For example, a leave covering 40 days before the period, with a limit
-                    // of 56, leaves 16.
+                    // of 56, leaves 16. More days than the limit leave none.
                     int dniUrlopu = _urlopyWszystkie.Where(u => u.CzlonekRodziny == dziecko).Select(u => u.Okres * okresPrzedAktOkr).Sum(o => o.Days);
-                    return przyslugujace - dniUrlopu;
+                    return Math.Max(0, przyslugujace - dniUrlopu);
                 }
                 else
                 {

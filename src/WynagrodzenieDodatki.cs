@@ -41,14 +41,14 @@ namespace dorbenor.skladnikiplac
             double stawka = double.Parse(element.Pracownik[element.Okres.To].Etat.Zaszeregowanie.Stawka.Value.ToString(CultureInfo.CurrentCulture));
 
             var normaCzas = kalkulatorKalendarza.Norma(element.Okres);
-            // The assignment below overwrites this zero, so a zero norm still reaches the division
-            // and yields infinity or NaN as the base.
+            // A zero norm leaves the base at zero.
             if (normaCzas.Czas.TotalHours <= 0)
                 skladnik.Podstawa1 = 0;
             // Hourly base is the rate over the norm hours scaled by the working-time fraction.
             // Example: 6000 / (168 h × 1.0) ≈ 35.71 per hour.
             double podstawawyliczenia = stawka / (normaCzas.Czas.TotalHours * element.Pracownik[element.Okres.To].Etat.Wymiar);
-            skladnik.Podstawa1 = new DoubleCy(podstawawyliczenia);
+            if (normaCzas.Czas.TotalHours > 0)
+                skladnik.Podstawa1 = new DoubleCy(podstawawyliczenia);
             // The percent is one quarter of the hourly base.
             skladnik.Procent = new Percent(1, 4);
             foreach (Date d in okres)
@@ -145,7 +145,8 @@ namespace dorbenor.skladnikiplac
 
             double podstawawyliczenia = stawka / (normaCzas.Czas.TotalHours * element.Pracownik[element.Okres.To].Etat.Wymiar);
 
-            skladnik.Podstawa1 = new DoubleCy(podstawawyliczenia);
+            if (normaCzas.Czas.TotalHours > 0)
+                skladnik.Podstawa1 = new DoubleCy(podstawawyliczenia);
 
             skladnik.Procent = new Percent(1, 5);
 
@@ -213,15 +214,15 @@ namespace dorbenor.skladnikiplac
                            
                             else
                             {
-                                // Each ONG zone overlapping the window subtracts the whole window
-                                // overlap of the shift, often bringing the day to zero or below.
+                                // Each ONG zone overlapping the window subtracts its own overlap
+                                // with the window.
                                 foreach (StrefaPracy strefa in dzienPracy.Strefy)
                                 {
                                     if (strefa.Definicja.Kod == "ONG")
                                         if (nocTimeicm.IsIntersection(ICzasPracyAssembler.OkresPracy(strefa)))
                                         {
 
-                                            FromTime start = nocTimeicm.Intersection(timedzien);
+                                            FromTime start = nocTimeicm.Intersection(ICzasPracyAssembler.OkresPracy(strefa));
                                             var dzienNormalny = timenocny - nocTimeicm.Intersection(start).Time;
 
                                             timenocny = dzienNormalny;

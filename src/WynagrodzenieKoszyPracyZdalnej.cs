@@ -69,25 +69,27 @@ namespace dorbenor.skladnikiplac
                         }
                         else
                         {
-                            // Every absence on the day adds a full day's cut, so two absences on
-                            // one day cut two days.
+                            // A whole-day absence cuts the day, a part-day one its own time; the
+                            // absences of one day together cut at most the day.
+                            double wyciety = 480 * historia.Etat.Zaszeregowanie.Wymiar.Value;
+                            Time wycietyDnia = Time.Zero;
                             foreach (Nieobecnosc absence in element.Pracownik.Czasy.KalkPracy.Nieobecnosci(new FromTo(dzien, dzien), true))
                             {
 
                                 if (absence != null)
                                 {
-                                    double wyciety = 480 * historia.Etat.Zaszeregowanie.Wymiar.Value;
-                                    czasPracyZdalnejWyciety += new Time((int)wyciety);
+                                    wycietyDnia += absence.Całodzienna() ? new Time((int)wyciety) : absence.Czas;
 
                                 }
                             }
+                            czasPracyZdalnejWyciety += wycietyDnia < new Time((int)wyciety) ? wycietyDnia : new Time((int)wyciety);
                         }
                     }
 
 
-                // The norm covers only the clipped period, so each history record gets its own
-                // hourly rate.
-                Time normaZdalnej = KalkulatorKodeksowy.Norma(okres).Czas * historia.Etat.Zaszeregowanie.Wymiar.Value;
+                // The norm covers the whole list period, so a record covering part of the month
+                // does not raise the hourly rate.
+                Time normaZdalnej = KalkulatorKodeksowy.Norma(element.OkresListy).Czas * historia.Etat.Zaszeregowanie.Wymiar.Value;
                 decimal stawka = element.DodHistoria.Podstawa.Value / (decimal)normaZdalnej.TotalHours;
                 wynagrodzeniezasem += stawka * czasPracyZdalnejWyciety;
 

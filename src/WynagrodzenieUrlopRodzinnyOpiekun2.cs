@@ -15,17 +15,17 @@ using Soneta.Types;
 public class WynagrodzenieUrlopRodzinnyOpiekun2
 {
     /// <summary>
-    /// Shared static state is reset on every call, so two calculations running at the same time
-    /// would overwrite each other's note and context.
+    /// The state is reset on every call and kept per thread, so calculations running at the same
+    /// time on different threads do not overwrite each other's note and context.
     /// </summary>
-    private static StringBuilder _zapisObliczen;
+    [System.ThreadStatic] private static StringBuilder _zapisObliczen;
 
-    private static PlaceModule _placeMod;
-    private static Pracownik _pracownik;
-    private static PracHistoria _pracHist;
-    private static Date _dataElem;
-    private static Date _dataOdElem;
-    private static WypElement _element;
+    [System.ThreadStatic] private static PlaceModule _placeMod;
+    [System.ThreadStatic] private static Pracownik _pracownik;
+    [System.ThreadStatic] private static PracHistoria _pracHist;
+    [System.ThreadStatic] private static Date _dataElem;
+    [System.ThreadStatic] private static Date _dataOdElem;
+    [System.ThreadStatic] private static WypElement _element;
 
     public static void WyliczWynagrodzenieUrlopRodzinnyOpiekun2(ref WypElementNieobecność element, ref WypSkladnik skladnik)
     {
@@ -43,7 +43,7 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
 
         // Covers the whole previous calendar year up to the end of the month before the leave
         // starts. Example: leave from 2024-05-10 gives 2023-01-01 to 2024-04-30.
-        var ostatnieMiesiacePoSuQuarter = new FromTo(_dataOdElem.AddYears(-1).FirstDayYear(), _dataOdElem.LastDayMonth().AddMonths(-1));
+        var ostatnieMiesiacePoSuQuarter = new FromTo(_dataOdElem.AddYears(-1).FirstDayYear(), _dataOdElem.FirstDayMonth().AddDays(-1));
         // Twelve months ending the day before the current quarter. Example: leave from 2024-05-10
         // gives 2023-04-01 to 2024-03-31.
         var ostatnieMiesiacePoSuQ4 = new FromTo(_dataOdElem.FirstDayQuarter().AddMonths(-12), _dataOdElem.FirstDayQuarter().AddDays(-1));
@@ -79,13 +79,14 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
 
         _zapisObliczen.AppendLine().Append("___ ELEMENTY MIESIĘCZNE ___");
         var elementyMies = PobierzElementyMiesieczne(okresRozliczeniowyNajwarLub12, guidElementyIgnorowane);
-        if (elementyMies.Length != 0)
+        // Ignored months lose their elements and leave the divisor too, so they do not count as
+        // zero.
+        var lMiesElem = lMies - MiesiaceIgnorowane(okresRozliczeniowyNajwarLub12).Count;
+        if (elementyMies.Length != 0 && lMiesElem > 0)
         {
             var sumaElementowMies = SumaElementow(elementyMies);
-            // Ignored months only remove elements, so the divisor stays lMies and those months
-            // still count as zero.
-            sredniaZElemMies = sumaElementowMies / lMies;
-            _zapisObliczen.AppendLine(SredniaLabel(lMies, sredniaZElemMies));
+            sredniaZElemMies = sumaElementowMies / lMiesElem;
+            _zapisObliczen.AppendLine(SredniaLabel(lMiesElem, sredniaZElemMies));
         }
         
         var ekwiwalentUrlopuPracEfektywnyOkres = _pracHist.Etat.OkresZatrudnienia;
@@ -98,11 +99,11 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
             var rokElem = okresElem.From;
             // The divisor is the number of whole months of employment in the yearly element's
             // calendar year. For example, employment starting 2023-04-01 gives 9 for 2023. With no
-            // whole month the division throws.
+            // whole month the elements add nothing.
             var miesRoczneEfektywne = (FromTo.Year(rokElem.Year) * ekwiwalentUrlopuPracEfektywnyOkres).EntireMonths;
             var sumaElementowGrupaRocz = SumaElementow(elementyRoczne);
 
-            sredniaZElemOkrRoc = sumaElementowGrupaRocz /  miesRoczneEfektywne;
+            sredniaZElemOkrRoc = miesRoczneEfektywne != 0 ? sumaElementowGrupaRocz / miesRoczneEfektywne : 0m;
             _zapisObliczen.AppendLine(SredniaLabel(miesRoczneEfektywne, sredniaZElemOkrRoc));
         }
         
@@ -112,10 +113,10 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
         if (elementyOkresowe.Length != 0)
         {
             // The divisor is the whole months of the quarter-aligned window within employment. If
-            // elements exist but there is no whole month, this divides by zero.
+            // elements exist but there is no whole month, they add nothing.
             var miesOkrEfektywne = okresosTerazatrudnnienWg.EntireMonths;
             var sumaElementowOkrOkres = SumaElementow(elementyOkresowe);
-            sredniaZElemOkr = sumaElementowOkrOkres / miesOkrEfektywne;
+            sredniaZElemOkr = miesOkrEfektywne != 0 ? sumaElementowOkrOkres / miesOkrEfektywne : 0m;
             _zapisObliczen.AppendLine(SredniaLabel(miesOkrEfektywne, sredniaZElemOkr));
         }
         
@@ -236,7 +237,7 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
     private static WypElement[] PobierzElementyLokalnie(FromTo okres, params object[] iloscMiesOkrNalicz)
     {
         return _element.Wyplata.Elementy
-            .Where(e => okres.Contains(e.Okres) &&
+            .Where(e => okres.Contains(e.Okres) && e.Definicja.Nieobecnosci.ZasilkiPracownicy.Macierzynskich &&
                         iloscMiesOkrNalicz.Contains(e.Definicja.OkresNaliczania.Ilosc)).ToArray();
     }
 

@@ -20,7 +20,7 @@ namespace dorbenor.skladnikiplac
     {
         private WypElementDodatekAutomatyczny _element;
         private WypSkladnik _skladnik;
-        private static Pracownik _pracownik;
+        private Pracownik _pracownik;
         public IEnumerable<Nieobecnosc> Urlopy;
         public IEnumerable<WypElement> ZasilkiAktOkres; // zasiłki/wparki z aktualnie rozliczanego okresu (wypłata/lista płac)
         public IEnumerable<WypElement> Zasilki; // wszystkie zasiłki
@@ -39,8 +39,6 @@ namespace dorbenor.skladnikiplac
         {
             _element = element;
             _skladnik = skladnik;
-            // Stored in a static field, so it is shared by all instances and replaced by each new
-            // one.
             _pracownik = _element.Pracownik;
             RozliczenieUrlopu = rozliczenieUrlopu;
             ProcentWyrownania = procentWyrownania;

@@ -108,12 +108,12 @@ namespace dorbenor.skladnikiplac.Tests
         }
 
         /// <summary>
-        /// A May top-up: the leave from 20 May cuts 2400 from the stored base salary, and its allowance
+        /// A May top-up: the leave from 20 May (or of the given month) cuts 2400 from the stored base salary, and its allowance
         /// of the given amount covers 12 days.
         /// </summary>
-        public DopelnienieZasilkuDoStawkiZasadniczej Dopelnienie(decimal zasilek, out WypSkladnik skladnik, bool zDzieckiem = true)
+        public DopelnienieZasilkuDoStawkiZasadniczej Dopelnienie(decimal zasilek, out WypSkladnik skladnik, bool zDzieckiem = true, int odMiesiaca = 5)
         {
-            var urlop = Macierzynski(new Date(2024, 5, 20), zDzieckiem);
+            var urlop = Macierzynski(new Date(2024, odMiesiaca, 20), zDzieckiem);
             Zasilek(urlop, new FromTo(new Date(2024, 5, 20), Maj.To), 6000m, zasilek, 12);
             var zasadnicze = Element<WypElement>("Wynagrodzenie zasadnicze", Maj);
             Skladnik(zasadnicze, 5520m);

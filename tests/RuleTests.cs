@@ -72,6 +72,21 @@ namespace dorbenor.skladnikiplac.Tests
         }
 
         [Fact]
+        public void TopUp_PerChildLimits_CountOnlyWhatCameBeforeThePeriod()
+        {
+            // The leave from 20 March used 42 days before May, more than the 40 allowed.
+            var odPoczatku = new Host().Dopelnienie(1800m, out var skladnik, odMiesiaca: 3);
+            odPoczatku.LiczbaDniPrzyslugiwaniaOdPoczatkuUrlopuNaDziecko = 40;
+            Assert.Equal((0m, 0), (odPoczatku.Wylicz(), skladnik.Dni));
+
+            // Recalculated, the element's own 12 days of May do not count as paid before.
+            var naDziecko = new Host().Dopelnienie(1800m, out skladnik);
+            naDziecko.LiczbaPrzyslugujacychDniWyrownaniaNaDziecko = 20;
+            naDziecko.Wylicz();
+            Assert.Equal((600m, 12), (naDziecko.Wylicz(), skladnik.Dni));
+        }
+
+        [Fact]
         public void Equalisation_DayCap_LeavesOnlyItsRemainderAfterEarlierAllowances()
         {
             var h = new Host(6000m);
@@ -89,7 +104,7 @@ namespace dorbenor.skladnikiplac.Tests
         }
 
         /// <summary>A contract to January 2024, the next from startDrugiego; the required period is Nov 2023 to Apr 2024.</summary>
-        private static WypSkladnik WyrownaniePoPrzerwie(Date startDrugiego)
+        private static WyrownanieZasilku WyrownaniePoPrzerwie(Date startDrugiego, out WypSkladnik skladnik)
         {
             var h = new Host(6000m);
             var pierwszy = h.Pracownik.Historia[0];
@@ -98,21 +113,23 @@ namespace dorbenor.skladnikiplac.Tests
             var urlop = h.Macierzynski(new Date(2024, 5, 20));
             h.Zasilek(urlop, new FromTo(new Date(2024, 5, 20), Host.Maj.To), 6000m, 2400m, 12);
             var element = h.Element<WypElementDodatekAutomatyczny>("Wyrównanie", Host.Maj);
-            var skladnik = Host.Skladnik(element);
-            new WyrownanieZasilku(element, skladnik, RozliczenieUrlopuMacierzyńskiego.Macierzyński, new Percent(1m))
+            skladnik = Host.Skladnik(element);
+            return new WyrownanieZasilku(element, skladnik, RozliczenieUrlopuMacierzyńskiego.Macierzyński, new Percent(1m))
             {
                 OkresPrzyslugiwania = urlop.Okres,
                 OkresObowiazkowegoStazu = new FromTo(new Date(2023, 11, 1), new Date(2024, 4, 30)),
                 LiczbaDniDopPrzerwyWStazu = 7
-            }.Wylicz();
-            return skladnik;
+            };
         }
 
         [Fact]
         public void Equalisation_BreakInEmploymentLongerThanAllowed_GivesNothing()
         {
-            var poPrzerwie = WyrownaniePoPrzerwie(new Date(2024, 2, 20));
-            var poDopuszczalnejPrzerwie = WyrownaniePoPrzerwie(new Date(2024, 2, 5));
+            // Both are set up before either is computed: each checks its own employee's contracts.
+            var wyrownaniePoPrzerwie = WyrownaniePoPrzerwie(new Date(2024, 2, 20), out var poPrzerwie);
+            var wyrownaniePoDopuszczalnejPrzerwie = WyrownaniePoPrzerwie(new Date(2024, 2, 5), out var poDopuszczalnejPrzerwie);
+            wyrownaniePoPrzerwie.Wylicz();
+            wyrownaniePoDopuszczalnejPrzerwie.Wylicz();
 
             Assert.Equal((0, 0m), (poPrzerwie.Dni, poPrzerwie.WartoscCy.Value));
             Assert.Equal((12, 2400m), (poDopuszczalnejPrzerwie.Dni, poDopuszczalnejPrzerwie.WartoscCy.Value));
@@ -142,14 +159,34 @@ namespace dorbenor.skladnikiplac.Tests
         {
             var h = new Host(6000m);
             var element = JobTests.UrlopOpiekunczy(h);
-            // 14 of February's 21 working days are left out; 10 of March's 21 are not.
+            // 14 of February's 21 working days leave it out of the 12 months; 10 of March's 21 do not.
             h.Nieobecnosc("L4", new FromTo(new Date(2024, 2, 1), new Date(2024, 2, 20)), TypNieobecnosci.Zwolnienie_chorobowe);
             h.Nieobecnosc("L4", new FromTo(new Date(2024, 3, 1), new Date(2024, 3, 14)), TypNieobecnosci.Zwolnienie_chorobowe);
             var skladnik = Host.Skladnik(element);
 
             WynagrodzenieUrlopRodzinnyOpiekun2.WyliczWynagrodzenieUrlopRodzinnyOpiekun2(ref element, ref skladnik);
 
-            Assert.Equal(6000 + (600 + 1800) / 12.0, skladnik.Podstawa1.Value, 6);
+            Assert.Equal(6000 + (600 + 1800) / 11.0, skladnik.Podstawa1.Value, 6);
+        }
+
+        [Theory]
+        [InlineData(2019, 6000 + 1200 / 12)]
+        [InlineData(2023, 6000)] // no whole month of 2023: the bonus adds nothing
+        public void FamilyLeave_YearlyBonusPaidOnTheLastDayOfTheMonthBefore_OverItsYearsWholeMonths(int rokZatrudnienia, double podstawa)
+        {
+            var h = new Host(6000m);
+            h.Pracownik.Historia[0].Aktualnosc = h.Pracownik.Historia[0].Etat.Okres = new FromTo(new Date(rokZatrudnienia, 12, 15), Date.MaxValue);
+            var premia = h.Element<WypElement>("Premia roczna", FromTo.Year(2023), wyplata: new WyplataRow { Data = new Date(2024, 5, 31) });
+            (premia.RodzajZrodla, premia.Definicja.OkresNaliczania.Ilosc, premia.Definicja.Nieobecnosci.ZasilkiPracownicy.Macierzynskich) = (RodzajŹródłaWypłaty.Dodatek, 12, true);
+            Host.Skladnik(premia, 1200m);
+            var urlop = h.Nieobecnosc("Urlop opiekuńczy", new FromTo(new Date(2024, 6, 10), new Date(2024, 6, 14)));
+            var element = h.Element<WypElementNieobecność>("Urlop opiekuńczy", urlop.Okres);
+            element.Nieobecność = urlop;
+            var skladnik = Host.Skladnik(element);
+
+            WynagrodzenieUrlopRodzinnyOpiekun2.WyliczWynagrodzenieUrlopRodzinnyOpiekun2(ref element, ref skladnik);
+
+            Assert.Equal(podstawa, skladnik.Podstawa1.Value, 6);
         }
 
         [Fact]
@@ -157,7 +194,8 @@ namespace dorbenor.skladnikiplac.Tests
         {
             var h = new Host(6000m);
             var element = JobTests.UrlopOpiekunczy(h);
-            h.Definicja("Dodatek funkcyjny").Nieobecnosci.ZasilkiPracownicy.Typ = TypPodstawyZasilku.Wynagrodzenie_GsW;
+            var zasilki = h.Definicja("Dodatek funkcyjny").Nieobecnosci.ZasilkiPracownicy;
+            (zasilki.Typ, zasilki.Macierzynskich) = (TypPodstawyZasilku.Wynagrodzenie_GsW, true);
             Host.Skladnik(h.Element<WypElement>("Dodatek funkcyjny", Host.Maj, zapisany: false)).Podstawa1 = 600m;
             var skladnik = Host.Skladnik(element);
 
@@ -245,17 +283,19 @@ namespace dorbenor.skladnikiplac.Tests
         }
 
         [Fact]
-        public void SecondShiftAllowance_OngZoneInTheWindow_TakesTheDaysWindowHoursOff()
+        public void SecondShiftAllowance_OngZoneInTheWindow_TakesItsWindowHoursOff()
         {
             var h = new Host();
-            h.Dzien(new Date(2024, 5, 6), (h.Praca, 14, 6), (h.Strefa("ONG"), 20, 2));
+            var ong = h.Strefa("ONG");
+            h.Dzien(new Date(2024, 5, 6), (h.Praca, 14, 6), (ong, 20, 2));
             h.Dzien(new Date(2024, 5, 7), (h.Praca, 14, 8));
+            h.Dzien(new Date(2024, 5, 8), (h.Praca, 14, 8), (ong, 21, 1));
             var element = h.Element<WypElementDodatek>("Dodatek II zmiana", Host.Maj);
             var skladnik = Host.Skladnik(element);
 
             WynagrodzenieDodatki.WyliczdodatekIIzmiana(ref skladnik, element);
 
-            Assert.Equal(new Time(4, 0), skladnik.Czas);
+            Assert.Equal(new Time(4 + 3, 0), skladnik.Czas);
         }
 
         [Fact]
@@ -268,6 +308,24 @@ namespace dorbenor.skladnikiplac.Tests
             WynagrodzenieKoszyPracyZdalnej.WyliczKosztyPracyZdalnej(ref skladnik, element);
 
             Assert.Equal(230 - 12 * 8 * 1.25, skladnik.Podstawa1.Value, 6);
+        }
+
+        [Fact]
+        public void RemoteWorkCosts_AbsencesCutADayOnceAndPartDaysByTheirTime_AtTheMonthsNorm()
+        {
+            var h = new Host();
+            h.Pracownik.Historia[0].Aktualnosc = new FromTo(new Date(2019, 3, 1), new Date(2024, 5, 15));
+            h.Historia(new FromTo(new Date(2024, 5, 16), Date.MaxValue), 5520m);
+            h.Nieobecnosc("Urlop", new FromTo(new Date(2024, 5, 20), new Date(2024, 5, 20)));
+            h.Nieobecnosc("Opieka", new FromTo(new Date(2024, 5, 20), new Date(2024, 5, 20)));
+            h.Nieobecnosc("Wyjście", new FromTo(new Date(2024, 5, 21), new Date(2024, 5, 21))).Czas = new Time(2, 0);
+            var element = JobTests.PracaZdalna(h, Host.Maj);
+            var skladnik = Host.Skladnik(element);
+
+            WynagrodzenieKoszyPracyZdalnej.WyliczKosztyPracyZdalnej(ref skladnik, element);
+
+            // 8 h and 2 h at 230/184, though the record from 16 May holds 96 of May's 184 norm hours.
+            Assert.Equal(230 - 10 * 1.25, skladnik.Podstawa1.Value, 6);
         }
 
         [Fact]
