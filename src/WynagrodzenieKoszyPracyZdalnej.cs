@@ -71,18 +71,18 @@ namespace dorbenor.skladnikiplac
                         {
                             // A whole-day absence cuts the day, a part-day one its own time; the
                             // absences of one day together cut at most the day.
-                            double wyciety = 480 * historia.Etat.Zaszeregowanie.Wymiar.Value;
+                            Time calyDzien = new Time((int)(480 * historia.Etat.Zaszeregowanie.Wymiar.Value));
                             Time wycietyDnia = Time.Zero;
                             foreach (Nieobecnosc absence in element.Pracownik.Czasy.KalkPracy.Nieobecnosci(new FromTo(dzien, dzien), true))
                             {
 
                                 if (absence != null)
                                 {
-                                    wycietyDnia += absence.Całodzienna() ? new Time((int)wyciety) : absence.Czas;
+                                    wycietyDnia += absence.Całodzienna() ? calyDzien : absence.Czas;
 
                                 }
                             }
-                            czasPracyZdalnejWyciety += wycietyDnia < new Time((int)wyciety) ? wycietyDnia : new Time((int)wyciety);
+                            czasPracyZdalnejWyciety += wycietyDnia < calyDzien ? wycietyDnia : calyDzien;
                         }
                     }
 

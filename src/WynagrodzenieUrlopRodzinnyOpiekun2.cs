@@ -78,10 +78,11 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
 
 
         _zapisObliczen.AppendLine().Append("___ ELEMENTY MIESIĘCZNE ___");
-        var elementyMies = PobierzElementyMiesieczne(okresRozliczeniowyNajwarLub12, guidElementyIgnorowane);
+        var miesIgnorowane = MiesiaceIgnorowane(okresRozliczeniowyNajwarLub12);
+        var elementyMies = PobierzElementyMiesieczne(okresRozliczeniowyNajwarLub12, guidElementyIgnorowane, miesIgnorowane);
         // Ignored months lose their elements and leave the divisor too, so they do not count as
         // zero.
-        var lMiesElem = lMies - MiesiaceIgnorowane(okresRozliczeniowyNajwarLub12).Count;
+        var lMiesElem = lMies - miesIgnorowane.Count;
         if (elementyMies.Length != 0 && lMiesElem > 0)
         {
             var sumaElementowMies = SumaElementow(elementyMies);
@@ -252,10 +253,8 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
                 e.Definicja.Nieobecnosci.ZasilkiPracownicy.Typ == TypPodstawyZasilku.Wynagrodzenie_GsW).ToArray();
     }
 
-    private static WypElement[] PobierzElementyMiesieczne(FromTo okres, HashSet<string> guidElementyIgnorowane)
+    private static WypElement[] PobierzElementyMiesieczne(FromTo okres, HashSet<string> guidElementyIgnorowane, HashSet<YearMonth> miesIgnorowane)
     {
-        var miesIgnorowane = MiesiaceIgnorowane(okres);
-
         return PobierzElementy(okres, false, 0, 1).Where(e =>
             !guidElementyIgnorowane.Contains(e.Definicja.Guid.ToString()) &&
             !miesIgnorowane.Contains(new YearMonth(e.Data))).ToArray();
