@@ -197,6 +197,8 @@ namespace dorbenor.skladnikiplac.Tests
             var zasilki = h.Definicja("Dodatek funkcyjny").Nieobecnosci.ZasilkiPracownicy;
             (zasilki.Typ, zasilki.Macierzynskich) = (TypPodstawyZasilku.Wynagrodzenie_GsW, true);
             Host.Skladnik(h.Element<WypElement>("Dodatek funkcyjny", Host.Maj, zapisany: false)).Podstawa1 = 600m;
+            h.Definicja("Dodatek stażowy").Nieobecnosci.ZasilkiPracownicy.Typ = TypPodstawyZasilku.Wynagrodzenie_GsW; // not for maternity bases
+            Host.Skladnik(h.Element<WypElement>("Dodatek stażowy", Host.Maj, zapisany: false)).Podstawa1 = 900m;
             var skladnik = Host.Skladnik(element);
 
             WynagrodzenieUrlopRodzinnyOpiekun2.WyliczWynagrodzenieUrlopRodzinnyOpiekun2(ref element, ref skladnik);
