@@ -42,7 +42,7 @@ namespace Soneta.Business
             new(r => ((FromTo)Pole(r, field)).IsIntersected(okres));
 
         /// <summary>The field, a Date, lies in the range.</summary>
-        public static RowCondition ContainsIn(string field, FromTo okres) => new(r => okres.Contains((Date)Pole(r, field)));
+        public static RowCondition ContainsIn(string field, FromTo okres) => new FieldCondition.Contain(field, okres);
 
         /// <summary>Reads a dotted path such as "Definicja.Nazwa" from the row; null when a step is null.</summary>
         protected static object Pole(object row, string field)
