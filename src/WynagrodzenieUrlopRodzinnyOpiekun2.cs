@@ -23,7 +23,6 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
     [System.ThreadStatic] private static PlaceModule _placeMod;
     [System.ThreadStatic] private static Pracownik _pracownik;
     [System.ThreadStatic] private static PracHistoria _pracHist;
-    [System.ThreadStatic] private static Date _dataElem;
     [System.ThreadStatic] private static Date _dataOdElem;
     [System.ThreadStatic] private static WypElement _element;
 
@@ -43,20 +42,20 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
 
         // Covers the whole previous calendar year up to the end of the month before the leave
         // starts. Example: leave from 2024-05-10 gives 2023-01-01 to 2024-04-30.
-        var ostatnieMiesiacePoSuQuarter = new FromTo(_dataOdElem.AddYears(-1).FirstDayYear(), _dataOdElem.FirstDayMonth().AddDays(-1));
+        var ostatnieMiesiaceOdPoczatkuPoprzedniegoRoku = new FromTo(_dataOdElem.AddYears(-1).FirstDayYear(), _dataOdElem.FirstDayMonth().AddDays(-1));
         // Twelve months ending the day before the current quarter. Example: leave from 2024-05-10
         // gives 2023-04-01 to 2024-03-31.
-        var ostatnieMiesiacePoSuQ4 = new FromTo(_dataOdElem.FirstDayQuarter().AddMonths(-12), _dataOdElem.FirstDayQuarter().AddDays(-1));
+        var ostatnieMiesiaceDoKwartalu = new FromTo(_dataOdElem.FirstDayQuarter().AddMonths(-12), _dataOdElem.FirstDayQuarter().AddDays(-1));
         // Twelve full months before the leave month. Example: leave from 2024-05-10 gives
         // 2023-05-01 to 2024-04-30.
-        var ostatnieMiesiacePoSuMonth = new FromTo(_dataOdElem.FirstDayMonth().AddMonths(-12), _dataOdElem.FirstDayMonth().AddDays(-1));
+        var ostatnieMiesiaceDoMiesiaca = new FromTo(_dataOdElem.FirstDayMonth().AddMonths(-12), _dataOdElem.FirstDayMonth().AddDays(-1));
 
 
-        var historieAktWymiaraEtatu = PobierzHistorieAktWymiar();
-        var okresuZatrudnienia = OkresZatrudnienia(historieAktWymiaraEtatu);
+        var historieAktWymiaruEtatu = PobierzHistorieAktWymiar();
+        var okresZatrudnienia = OkresZatrudnienia(historieAktWymiaruEtatu);
         // The FromTo product is the overlap of employment in the current working-time fraction
         // with those twelve months. The result is empty when there is no such overlap.
-        var okresrozliczeniowy = okresuZatrudnienia * ostatnieMiesiacePoSuMonth;
+        var okresrozliczeniowy = okresZatrudnienia * ostatnieMiesiaceDoMiesiaca;
 
         var sredniaZElemMies = 0m;
         var sredniaZElemOkrRoc = 0m;
@@ -70,16 +69,16 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
 
         // A single month is widened to the full month. Otherwise only whole months are kept, and
         // those months are the divisor for the monthly averages.
-        var okresRozliczeniowyNajwarLub12 = okresrozliczeniowy.IsOneMonth ? okresrozliczeniowy.FullMonth : okresrozliczeniowy.FullEntireMonth;
-        var lMies = okresRozliczeniowyNajwarLub12.Months;
+        var okresRozliczeniowyPelneMiesiace = okresrozliczeniowy.IsOneMonth ? okresrozliczeniowy.FullMonth : okresrozliczeniowy.FullEntireMonth;
+        var lMies = okresRozliczeniowyPelneMiesiace.Months;
 
 
-        sredniaZStawki = SredniaStawkaMiesieczna(historieAktWymiaraEtatu, okresRozliczeniowyNajwarLub12);
+        sredniaZStawki = SredniaStawkaMiesieczna(historieAktWymiaruEtatu, okresRozliczeniowyPelneMiesiace);
 
 
         _zapisObliczen.AppendLine().Append("___ ELEMENTY MIESIĘCZNE ___");
-        var miesIgnorowane = MiesiaceIgnorowane(okresRozliczeniowyNajwarLub12);
-        var elementyMies = PobierzElementyMiesieczne(okresRozliczeniowyNajwarLub12, guidElementyIgnorowane, miesIgnorowane);
+        var miesIgnorowane = MiesiaceIgnorowane(okresRozliczeniowyPelneMiesiace);
+        var elementyMies = PobierzElementyMiesieczne(okresRozliczeniowyPelneMiesiace, guidElementyIgnorowane, miesIgnorowane);
         // Ignored months lose their elements and leave the divisor too, so they do not count as
         // zero.
         var lMiesElem = lMies - miesIgnorowane.Count;
@@ -90,10 +89,10 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
             _zapisObliczen.AppendLine(SredniaLabel(lMiesElem, sredniaZElemMies));
         }
         
-        var ekwiwalentUrlopuPracEfektywnyOkres = _pracHist.Etat.OkresZatrudnienia;
+        var okresZatrudnieniaEtatu = _pracHist.Etat.OkresZatrudnienia;
 
         _zapisObliczen.AppendLine().Append("___ ELEMENTY ROCZNE ___");
-        var elementyRoczne = PobierzElementyRoczne(ostatnieMiesiacePoSuQuarter * ekwiwalentUrlopuPracEfektywnyOkres);
+        var elementyRoczne = PobierzElementyRoczne(ostatnieMiesiaceOdPoczatkuPoprzedniegoRoku * okresZatrudnieniaEtatu);
         if (elementyRoczne.Length != 0)
         {
             var okresElem = elementyRoczne.First().Okres;
@@ -101,7 +100,7 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
             // The divisor is the number of whole months of employment in the yearly element's
             // calendar year. For example, employment starting 2023-04-01 gives 9 for 2023. With no
             // whole month the elements add nothing.
-            var miesRoczneEfektywne = (FromTo.Year(rokElem.Year) * ekwiwalentUrlopuPracEfektywnyOkres).EntireMonths;
+            var miesRoczneEfektywne = (FromTo.Year(rokElem.Year) * okresZatrudnieniaEtatu).EntireMonths;
             var sumaElementowGrupaRocz = SumaElementow(elementyRoczne);
 
             sredniaZElemOkrRoc = miesRoczneEfektywne != 0 ? sumaElementowGrupaRocz / miesRoczneEfektywne : 0m;
@@ -109,13 +108,13 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
         }
         
         _zapisObliczen.AppendLine().Append("___ ELEMENTY Okresowe ___");
-        var okresosTerazatrudnnienWg = ostatnieMiesiacePoSuQ4 * ekwiwalentUrlopuPracEfektywnyOkres;
-        var elementyOkresowe = PobierzElementyOkresowe(okresosTerazatrudnnienWg);
+        var ostatnieMiesiaceDoKwartaluWZatrudnieniu = ostatnieMiesiaceDoKwartalu * okresZatrudnieniaEtatu;
+        var elementyOkresowe = PobierzElementyOkresowe(ostatnieMiesiaceDoKwartaluWZatrudnieniu);
         if (elementyOkresowe.Length != 0)
         {
             // The divisor is the whole months of the quarter-aligned window within employment. If
             // elements exist but there is no whole month, they add nothing.
-            var miesOkrEfektywne = okresosTerazatrudnnienWg.EntireMonths;
+            var miesOkrEfektywne = ostatnieMiesiaceDoKwartaluWZatrudnieniu.EntireMonths;
             var sumaElementowOkrOkres = SumaElementow(elementyOkresowe);
             sredniaZElemOkr = miesOkrEfektywne != 0 ? sumaElementowOkrOkres / miesOkrEfektywne : 0m;
             _zapisObliczen.AppendLine(SredniaLabel(miesOkrEfektywne, sredniaZElemOkr));
@@ -130,9 +129,9 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
             _zapisObliczen.AppendLine($"Suma: {sumaElementowStalych}");
         }
         
-        var stawkaZasadniczaZDniMieszciaSieWTenMiesiac =
+        var stawkaZasadniczaWMiesiacuUrlopu =
             StawkaMiesieczna(_pracHist, element.Okres.FullMonth.From);
-        _zapisObliczen.AppendLine().AppendLine($"Stawka zasadnicza na {element.Okres.FullMonth.From}: {stawkaZasadniczaZDniMieszciaSieWTenMiesiac}");
+        _zapisObliczen.AppendLine().AppendLine($"Stawka zasadnicza na {element.Okres.FullMonth.From}: {stawkaZasadniczaWMiesiacuUrlopu}");
         
 
         skladnik.Dni = skladnik.Okres.Days;
@@ -141,7 +140,7 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
         // Uses a fixed 30-day month. Example: a base of 6000 over 5 leave days gives 6000 * 5 / 30
         // = 1000.
         skladnik.Podstawa2 = skladnik.Podstawa1 * skladnik.Dni / 30;
-        skladnik.Podstawa3 = (DoubleCy)(((stawkaZasadniczaZDniMieszciaSieWTenMiesiac + sumaElementowStalych) * skladnik.Dni) / 30);
+        skladnik.Podstawa3 = (DoubleCy)(((stawkaZasadniczaWMiesiacuUrlopu + sumaElementowStalych) * skladnik.Dni) / 30);
 
         // Only a positive difference is paid. When the current fixed pay is equal or higher, the
         // value is 0.
@@ -299,7 +298,7 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
             var hDniPracyWMies = dniPracyWgMies[ym];
             var liczbaDniPracyWMies = (double)hDniPracyWMies.Count();
 
-            var nb = _pracownik.Czasy.KalkPracy.Nieobecnosci(m, true)
+            var liczbaDniNieobecnosci = _pracownik.Czasy.KalkPracy.Nieobecnosci(m, true)
                 .Cast<OkresNieobecności>()
                 .Select(on => (Nieobecnosc)on)
                 .Where(n => typyNieobecnosci.Contains(n.Definicja.Typ))
@@ -308,7 +307,7 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
 
             // A month is excluded when the listed absences cover more than half of its working
             // days. Example: with 21 working days, 11 absent days excludes it and 10 does not.
-            if (nb > liczbaDniPracyWMies / 2)
+            if (liczbaDniNieobecnosci > liczbaDniPracyWMies / 2)
             {
                 miesiaceIgnorowane.Add(ym);
             }
