@@ -87,13 +87,13 @@ namespace dorbenor.skladnikiplac
                 {
                     FromTime timedzien = new FromTime(czasSplit.From, czasSplit.Time);
                     // The night window starts at 22:00 and lasts 8 hours, ending at 06:00.
-                    FromTime nocTimeicm = new FromTime(new Time(22, 0), new Time(8, 0));
-                    if (nocTimeicm.IsIntersection(timedzien))
+                    FromTime oknoNocne = new FromTime(new Time(22, 0), new Time(8, 0));
+                    if (oknoNocne.IsIntersection(timedzien))
                     {
-                        FromTime zegary = nocTimeicm.Intersection(timedzien);
+                        FromTime czescWspolna = oknoNocne.Intersection(timedzien);
                         // Intersecting again with the window leaves the overlap unchanged; the
                         // time taken from it is the night hours of the day.
-                        var noc = nocTimeicm.Intersection(zegary);
+                        var noc = oknoNocne.Intersection(czescWspolna);
                         var timenocny = noc.Time;
                         if (timenocny > Time.Zero && timenocny != Time.Empty)
                         {
@@ -186,13 +186,13 @@ namespace dorbenor.skladnikiplac
 
                     FromTime timedzien = new FromTime(czasSplit.From, czasSplit.Time);
                     // The counted window starts at 18:00 and lasts 4 hours.
-                    FromTime nocTimeicm = new FromTime(new Time(18,0), new Time(04,0));
-                    if (nocTimeicm.IsIntersection(timedzien))
+                    FromTime oknoIIzmiany = new FromTime(new Time(18,0), new Time(04,0));
+                    if (oknoIIzmiany.IsIntersection(timedzien))
                     {
-                        FromTime zegary = nocTimeicm.Intersection(timedzien);
-                        var noc = nocTimeicm.Intersection(zegary);
-                        var timenocny = noc.Time;
-                        if (timenocny > Time.Zero && timenocny != Time.Empty)
+                        FromTime czescWspolna = oknoIIzmiany.Intersection(timedzien);
+                        var wOknie = oknoIIzmiany.Intersection(czescWspolna);
+                        var czasIIzmiany = wOknie.Time;
+                        if (czasIIzmiany > Time.Zero && czasIIzmiany != Time.Empty)
                         {
 
                             foreach (Nieobecnosc o in element.Pracownik.Czasy.KalkPracy.Nieobecnosci(new FromTo(d, d), true))
@@ -201,14 +201,14 @@ namespace dorbenor.skladnikiplac
                                 if (o.Całodzienna())
                                     continue;
                                 else
-                                    timenocny = timenocny - o.Czas;
+                                    czasIIzmiany = czasIIzmiany - o.Czas;
 
 
                             }
 
                             if (dzienPracy == null)
                             {
-                                czasCalkowity = czasCalkowity + timenocny;
+                                czasCalkowity = czasCalkowity + czasIIzmiany;
                                 
                             }
                            
@@ -219,18 +219,17 @@ namespace dorbenor.skladnikiplac
                                 foreach (StrefaPracy strefa in dzienPracy.Strefy)
                                 {
                                     if (strefa.Definicja.Kod == "ONG")
-                                        if (nocTimeicm.IsIntersection(ICzasPracyAssembler.OkresPracy(strefa)))
+                                        if (oknoIIzmiany.IsIntersection(ICzasPracyAssembler.OkresPracy(strefa)))
                                         {
 
-                                            FromTime start = nocTimeicm.Intersection(ICzasPracyAssembler.OkresPracy(strefa));
-                                            var dzienNormalny = timenocny - nocTimeicm.Intersection(start).Time;
+                                            FromTime strefaWOknie = oknoIIzmiany.Intersection(ICzasPracyAssembler.OkresPracy(strefa));
+                                            czasIIzmiany = czasIIzmiany - oknoIIzmiany.Intersection(strefaWOknie).Time;
 
-                                            timenocny = dzienNormalny;
                                         }
 
                                 }
                                 
-                                czasCalkowity = czasCalkowity + timenocny;
+                                czasCalkowity = czasCalkowity + czasIIzmiany;
                             }
 
 
