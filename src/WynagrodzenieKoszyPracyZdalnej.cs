@@ -25,7 +25,7 @@ namespace dorbenor.skladnikiplac
 
 
 
-            DoubleCy wynagrodzeniezasem = DoubleCy.Zero;
+            DoubleCy wynagrodzenieZaCzas = DoubleCy.Zero;
 
             foreach (PracHistoria historia in element.Pracownik.Historia.Where(x => x.Aktualnosc.IsIntersected(element.OkresListy)))
             {
@@ -91,12 +91,12 @@ namespace dorbenor.skladnikiplac
                 // does not raise the hourly rate.
                 Time normaZdalnej = KalkulatorKodeksowy.Norma(element.OkresListy).Czas * historia.Etat.Zaszeregowanie.Wymiar.Value;
                 decimal stawka = element.DodHistoria.Podstawa.Value / (decimal)normaZdalnej.TotalHours;
-                wynagrodzeniezasem += stawka * czasPracyZdalnejWyciety;
+                wynagrodzenieZaCzas += stawka * czasPracyZdalnejWyciety;
 
                 }
 
             // The remainder after deducting pay for cut time becomes the component base.
-            skladnik.Podstawa1 = element.DodHistoria.Podstawa.Value - (DoubleCy)wynagrodzeniezasem;
+            skladnik.Podstawa1 = element.DodHistoria.Podstawa.Value - wynagrodzenieZaCzas;
 
         }
 

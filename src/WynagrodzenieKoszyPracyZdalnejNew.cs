@@ -22,7 +22,7 @@ namespace dorbenor.skladnikiplac
         public static void WyliczKosztyPracyZdalnej(ref WypSkladnik skladnik, WypElementDodatek element)
         {
             
-            DoubleCy wynagrodzeniezasem = DoubleCy.Zero;
+            DoubleCy wynagrodzenieZaCzas = DoubleCy.Zero;
 
             foreach (PracHistoria historia in element.Pracownik.Historia.Where(x => x.Aktualnosc.IsIntersected(element.Okres)))
             {
@@ -61,12 +61,12 @@ namespace dorbenor.skladnikiplac
                 Time normaZdalnej = KalkulatorKodeksowy.Norma(element.Okres).Czas * historia.Etat.Zaszeregowanie.Wymiar.Value;
                 decimal stawka = element.DodHistoria.Podstawa.Value / (decimal)normaZdalnej.TotalHours;
 
-                wynagrodzeniezasem += stawka * (decimal)skladnikCzasHours;
+                wynagrodzenieZaCzas += stawka * (decimal)skladnikCzasHours;
 
             }
 
             // The base is the sum of per-record pay, not a deduction from the monthly base.
-            skladnik.Podstawa1 = wynagrodzeniezasem;
+            skladnik.Podstawa1 = wynagrodzenieZaCzas;
 
         }
     }
