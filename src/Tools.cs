@@ -45,7 +45,7 @@ namespace dorbenor.skladnikiplac
                 case RodzajStawkiZaszeregowania.Normatywna:
                     // A flat-rate grade with a zero amount falls back to the configured minimum
                     // declared income, chosen by the owner's ZUS base-reduction type.
-                    if (zaszeregowanie.RodzajStawki == RodzajStawkiZaszeregowania.Zryczałtowana && kwota == (decimal)0L)
+                    if (zaszeregowanie.RodzajStawki == RodzajStawkiZaszeregowania.Zryczałtowana && kwota == decimal.Zero)
                     {
                         PlaceModule instance = PlaceModule.GetInstance(pracownik);
                         kwota = pracHistoria.Wlasciciel.RodzajObnizeniaPodstawyZUS == RodzajeObnizeniaPodstawZUS.Dochody ? (Currency)instance.Config.Wynagrodzenia.MinimalnyDochódDeklarowany[data] : (Currency)instance.Config.Wynagrodzenia.MinimalnyDochódRozpDział[data];
@@ -68,10 +68,10 @@ namespace dorbenor.skladnikiplac
         /// </summary>
         public static DoubleCy DodatekDoPostawy(FromTo okres, Pracownik pracownik)
         {
-            Soneta.Kadry.Dodatek[] dodatkis = pracownik.Dodatki.Cast<Soneta.Kadry.Dodatek>().ToArray();
+            Soneta.Kadry.Dodatek[] dodatki = pracownik.Dodatki.Cast<Soneta.Kadry.Dodatek>().ToArray();
 
             Currency suma = Currency.Zero;
-            foreach (Soneta.Kadry.Dodatek item in dodatkis)
+            foreach (Soneta.Kadry.Dodatek item in dodatki)
             {
                 if (item.Historia[okres.To].Okres.Contains(okres))
                 {
@@ -90,10 +90,10 @@ namespace dorbenor.skladnikiplac
         /// </summary>
         public static DoubleCy DodatekDoPostawyDodatek(FromTo okres, Pracownik pracownik)
         {
-            Soneta.Kadry.Dodatek[] dodatkis = pracownik.Dodatki.Cast<Soneta.Kadry.Dodatek>().ToArray();
+            Soneta.Kadry.Dodatek[] dodatki = pracownik.Dodatki.Cast<Soneta.Kadry.Dodatek>().ToArray();
 
             Currency suma = Currency.Zero;
-            foreach (Soneta.Kadry.Dodatek item in dodatkis)
+            foreach (Soneta.Kadry.Dodatek item in dodatki)
             {
                 if (item.Historia[okres.To].Okres.Contains(okres))
                 {
@@ -129,14 +129,12 @@ namespace dorbenor.skladnikiplac
                 okres = ph.Etat.Okres.To.ToYearMonth();
             }
 
-            var stawkaPrac = ((PracHistoria)element.Pracownik[okres.To]).Etat.Zaszeregowanie.Stawka;
+            var stawkaPrac = element.Pracownik[okres.To].Etat.Zaszeregowanie.Stawka;
             double stawkaBase;
-
-            decimal intermediate = stawkaPrac.Value;
 
             // The round trip through a string uses the current culture both ways, so formatting
             // and parsing stay consistent.
-            stawkaBase = double.Parse(intermediate
+            stawkaBase = double.Parse(stawkaPrac.Value
             .ToString(CultureInfo.CurrentCulture));
 
             if (ph.StopienNiepelnosp.Stopien == StNiepełnosprawności.Lekkiego
@@ -263,11 +261,11 @@ namespace dorbenor.skladnikiplac
         /// </summary>
         public static IEnumerable<Soneta.Kalend.Nieobecnosc> NieobecnosciPracownika(Pracownik pracownik, FromTo okres, object[] rozliczeniaUrlopow = null, object[] nazwyDefNieob = null)
         {
-            var warunkiRowe = (nazwyDefNieob != null ? new FieldCondition.In("Definicja.Nazwa", nazwyDefNieob) : RowCondition.Empty)
+            var warunkiDefinicji = (nazwyDefNieob != null ? new FieldCondition.In("Definicja.Nazwa", nazwyDefNieob) : RowCondition.Empty)
                            | (rozliczeniaUrlopow != null ? new FieldCondition.In("Nieobecnosc.Macierzynski.Rozliczenie", rozliczeniaUrlopow) : RowCondition.Empty);
             var warunkidlaOkresu = new FieldCondition.Equal("Pracownik", pracownik) & RowCondition.IsIntersected("Okres", okres);
             var idx = StaticsKalendModule.GetKalend(pracownik.Session).NieobecnosciIdx.WgDefinicja;
-            var idxs = idx[warunkiRowe & warunkidlaOkresu];
+            var idxs = idx[warunkiDefinicji & warunkidlaOkresu];
             return idxs.Select(nidx => nidx.Nieobecnosc);
         }
 
