@@ -7,7 +7,7 @@ using Soneta.Types;
 namespace dorbenor.skladnikiplac
 {
     /// <summary>
-    /// Computes the monthly transport allowance for a payslip component by prorating a daily
+    /// Computes the monthly transport allowance for a payslip component by prorating a monthly
     /// feature value against the month's working-time norm.
     /// </summary>
     public class TransportAllowance
@@ -23,13 +23,13 @@ namespace dorbenor.skladnikiplac
             {
                 // Reads the dated history of the "Transportation allowance" feature for this day;
                 // a missing or non-numeric value makes decimal.Parse throw.
-                decimal DailyTransportAllowance = decimal.Parse(((WypElement)element).Pracownik.Features.GetHistory("Transportation allowance")[dni].ToString() ?? string.Empty);
+                decimal monthlyTransportAllowance = decimal.Parse(element.Pracownik.Features.GetHistory("Transportation allowance")[dni].ToString() ?? string.Empty);
                 Soneta.Kalend.CzasDni r = Soneta.Kalend.KalkulatorKodeksowy.Norma(new FromTo(dni, dni));
                 skladnik.Dni += r.Dni;
                 skladnik.Czas += r.Czas;
                 // The hourly rate is the feature value divided by the whole month's norm, so a
                 // full month of working days adds back to the feature value.
-                double stawka = (DoubleCy)DailyTransportAllowance / ((DoubleCy)decimal.One * wymiarCzasu);
+                double stawka = (DoubleCy)monthlyTransportAllowance / ((DoubleCy)decimal.One * wymiarCzasu);
                 DoubleCy kwota = (DoubleCy)decimal.One * r.Czas * stawka;
                 // Identical daily amounts are counted instead of added one by one, so the sum
                 // multiplies each distinct amount by how many days produced it.

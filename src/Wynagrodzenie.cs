@@ -98,14 +98,14 @@ namespace dorbenor.skladnikiplac
             }
 
             var stawka = new DoubleCy(decimal.Parse(
-                    ((WypElement)element).Pracownik.Features.GetHistory("Transportation allowance")[((WypElement)element).Okres.To].ToString() ?? string.Empty
+                    element.Pracownik.Features.GetHistory("Transportation allowance")[element.Okres.To].ToString() ?? string.Empty
                                                    ));
-            var normWymiar = KalkulatorKodeksowy.Norma(((WypElement)element).Okres);
-            // With a zero norm the whole daily value is used as the rate, which avoids a division
+            var normWymiar = KalkulatorKodeksowy.Norma(element.Okres);
+            // With a zero norm the whole feature value is used as the rate, which avoids a division
             // by zero.
             if (normWymiar.Czas.TotalHours == 0)
             {
-                skladnik.Podstawa1 = new DoubleCy(stawka / 1);
+                skladnik.Podstawa1 = stawka;
                 skladnik.Czas = czas;
                 return;
             }
