@@ -147,9 +147,9 @@ namespace dorbenor.skladnikiplac
             if (ZasilkiAktOkres != null && ZasilkiAktOkres.Any())
             {
                 Periods urlopyPeriods = Periods.Empty;
-                foreach (FromTo dat in Urlopy.Select(n => n.Okres))
+                foreach (FromTo okresUrlopu in Urlopy.Select(n => n.Okres))
                 {
-                    urlopyPeriods += dat;
+                    urlopyPeriods += okresUrlopu;
                 }
 
                 Periods urlopyPeriodsFlat = urlopyPeriods.ToFlat();
@@ -177,20 +177,20 @@ namespace dorbenor.skladnikiplac
                     ? OkresObowiazkowegoStazu.To.AddDays(LiczbaDniDopPrzerwyWStazu + 1)
                     : Date.MaxValue
             );
-            var okresyEtatuZwiazanePzOkresemObStazu = _pracownik.Historia.Select(ph => ph.Etat.EfektywnyOkres)
+            var okresyEtatuZwiazaneZOkresemObStazu = _pracownik.Historia.Select(ph => ph.Etat.EfektywnyOkres)
                 .Where(h => okresObowStazuPlusDopPrzerwa.IsIntersected(h)).ToArray();
-            var okr = okresyEtatuZwiazanePzOkresemObStazu.FirstOrDefault();
+            var okr = okresyEtatuZwiazaneZOkresemObStazu.FirstOrDefault();
             // w zakładce Etat istnieje tylko aktualny etat
-            if (okresyEtatuZwiazanePzOkresemObStazu.Length == 1) return okr.Contains(OkresObowiazkowegoStazu);
+            if (okresyEtatuZwiazaneZOkresemObStazu.Length == 1) return okr.Contains(OkresObowiazkowegoStazu);
             if (okr == FromTo.Empty) return false;
-            var lastOkr = okresyEtatuZwiazanePzOkresemObStazu.Last();
+            var lastOkr = okresyEtatuZwiazaneZOkresemObStazu.Last();
             // The contracts together must reach from the start to the end of the required period
             // before the gaps between them are checked.
             if (okr.From <= OkresObowiazkowegoStazu.From && lastOkr.To >= OkresObowiazkowegoStazu.To)
             {
-                for (int i = 1; i < okresyEtatuZwiazanePzOkresemObStazu.Length; i++)
+                for (int i = 1; i < okresyEtatuZwiazaneZOkresemObStazu.Length; i++)
                 {
-                    var o = okresyEtatuZwiazanePzOkresemObStazu[i];
+                    var o = okresyEtatuZwiazaneZOkresemObStazu[i];
                     // Consecutive contracts may be separated by at most the allowed gap; the +2
                     // allows for both boundary days being counted in the range length.
                     if (new FromTo(okr.To, o.From).Days <= LiczbaDniDopPrzerwyWStazu + 2)
