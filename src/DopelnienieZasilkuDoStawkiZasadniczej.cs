@@ -43,7 +43,7 @@ namespace dorbenor.skladnikiplac
         public Nieobecnosc AktUrlop { get; set; }
 
         /// <summary>
-        /// When false, a positive result is set to zero, so the component can only lower or keep
+        /// When false, a negative result is set to zero, so the component can only raise or keep
         /// pay.
         /// </summary>
         public bool DopuszczajWartoscUjemna = true;
@@ -98,7 +98,7 @@ namespace dorbenor.skladnikiplac
                     sumaZasilkow = SumaZasilkow();
                     _skladnik.Dni = SumaDniZasilkow();
                     // With no limit, all days are covered and both sums are negated whole.
-                    suma = -SumaPomniejszen() - sumaZasilkow;
+                    suma = -sumaPomniejszen - sumaZasilkow;
                 }
                 else
                 {
