@@ -267,11 +267,11 @@ namespace dorbenor.skladnikiplac
             RowCondition rc = new FieldCondition.Equal("Pracownik", _pracownik) &
                 RowCondition.IsIntersected("Okres", _okres) &
                 new FieldCondition.Equal("Definicja.Nazwa", _nazwaDefWynZasadMies) & RowCondition.Empty;
-            var list1 = indWgDaty[rc];
+            var wynagrodzeniaBazaDanych = indWgDaty[rc];
             // Adds base salary elements on the current payslip that are not yet in the stored
             // records.
-            var list2 = _element.Wyplata.Elementy.Where(e => e.Okres.IsIntersected(_okres) && e.Definicja.Nazwa == _nazwaDefWynZasadMies);
-            return list1.Union(list2);
+            var wynagrodzeniaAktualnaWyplata = _element.Wyplata.Elementy.Where(e => e.Okres.IsIntersected(_okres) && e.Definicja.Nazwa == _nazwaDefWynZasadMies);
+            return wynagrodzeniaBazaDanych.Union(wynagrodzeniaAktualnaWyplata);
         }
 
         private IEnumerable<WypSkladnik> PomniejszeniaWynagrodzen()

@@ -23,14 +23,14 @@ namespace Soneta.Runtime.Database.Business.TblCodeFiles
                 RowCondition.IsIntersected("Okres", period);
             // Stored rows only; elements added to the current payslip are collected separately
             // below.
-            var list1 = indWgDaty[rc];
+            var storedElements = indWgDaty[rc];
 
             // With no element there is no payslip to scan, so only stored rows are returned.
-            var list2 = element == null ? Enumerable.Empty<WypElement>() : ((WyplataRow)element.Wyplata).Elementy.Where(e => e.Okres.IsIntersected(period)
+            var payslipElements = element == null ? Enumerable.Empty<WypElement>() : ((WyplataRow)element.Wyplata).Elementy.Where(e => e.Okres.IsIntersected(period)
                 && elemDefNames.Contains(e.Definicja.Nazwa));
 #pragma warning disable CA1829 // Użyj właściwości Length/Count zamiast wywołania metody Count
             // Union, not Concat, so an element found by both sources is returned once.
-            return list1.Union(list2).ToArray();
+            return storedElements.Union(payslipElements).ToArray();
 #pragma warning restore CA1829 // Użyj właściwości Length/Count zamiast wywołania metody Count
         }
     }
