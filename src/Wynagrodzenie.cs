@@ -110,7 +110,7 @@ namespace dorbenor.skladnikiplac
                 return;
             }
 
-            skladnik.Podstawa1 = new DoubleCy(stawka / normWymiar.Czas.TotalHours);
+            skladnik.Podstawa1 = stawka / normWymiar.Czas.TotalHours;
             skladnik.Czas = czas;
         }
     }

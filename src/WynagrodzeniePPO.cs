@@ -87,11 +87,11 @@ namespace dorbenor.skladnikiplac
                     okres = new FromTo(okres.From, element.Okres.To);
                 }
 
-                var normaNorm = KalkulatorKodeksowy.Norma(element.Okres).Dni;
+                var normaOkresu = KalkulatorKodeksowy.Norma(element.Okres).Dni;
                 var normaPraca = KalkulatorKodeksowy.Norma(okres).Dni;
 
  
-                zarobek += (DoubleCy)(historia.Etat.Zaszeregowanie.Stawka.Value / normaNorm * normaPraca);
+                zarobek += historia.Etat.Zaszeregowanie.Stawka.Value / normaOkresu * normaPraca;
 
 
 

@@ -135,16 +135,16 @@ public class WynagrodzenieUrlopRodzinnyOpiekun2
         
 
         skladnik.Dni = skladnik.Okres.Days;
-        skladnik.Podstawa1 = (DoubleCy)(sredniaZElemOkrRoc + sredniaZElemOkr + sredniaZElemMies + sredniaZStawki);
+        skladnik.Podstawa1 = sredniaZElemOkrRoc + sredniaZElemOkr + sredniaZElemMies + sredniaZStawki;
 
         // Uses a fixed 30-day month. Example: a base of 6000 over 5 leave days gives 6000 * 5 / 30
         // = 1000.
         skladnik.Podstawa2 = skladnik.Podstawa1 * skladnik.Dni / 30;
-        skladnik.Podstawa3 = (DoubleCy)(((stawkaZasadniczaWMiesiacuUrlopu + sumaElementowStalych) * skladnik.Dni) / 30);
+        skladnik.Podstawa3 = (stawkaZasadniczaWMiesiacuUrlopu + sumaElementowStalych) * skladnik.Dni / 30;
 
         // Only a positive difference is paid. When the current fixed pay is equal or higher, the
         // value is 0.
-        skladnik.WartoscCy = (Currency)(skladnik.Podstawa2 > skladnik.Podstawa3 ? skladnik.Podstawa2 - skladnik.Podstawa3 : (DoubleCy)decimal.Zero).RoundCy();
+        skladnik.WartoscCy = (Currency)(skladnik.Podstawa2 > skladnik.Podstawa3 ? skladnik.Podstawa2 - skladnik.Podstawa3 : DoubleCy.Zero).RoundCy();
 
         _zapisObliczen.AppendLine().AppendLine("**** PODSUMOWANIE ****")
             .AppendLine($"Dni urlopu: {skladnik.Dni}")
