@@ -52,6 +52,7 @@ namespace dorbenor.skladnikiplac
                 Time czasPracyZdalnejWyciety = Time.Zero;
                 KalkulatorPlanu kalkPlanu = new KalkulatorPlanu(element.Pracownik);
                 kalkPlanu.LoadOkres(okres);
+                Time calyDzien = new Time((int)(480 * historia.Etat.Zaszeregowanie.Wymiar.Value));
                 foreach (Date dzien in okres)
                     if (kalkPlanu[dzien].Definicja.Typ == TypDnia.Pracy)
                     {
@@ -71,7 +72,6 @@ namespace dorbenor.skladnikiplac
                         {
                             // A whole-day absence cuts the day, a part-day one its own time; the
                             // absences of one day together cut at most the day.
-                            Time calyDzien = new Time((int)(480 * historia.Etat.Zaszeregowanie.Wymiar.Value));
                             Time wycietyDnia = Time.Zero;
                             foreach (Nieobecnosc absence in element.Pracownik.Czasy.KalkPracy.Nieobecnosci(new FromTo(dzien, dzien), true))
                             {
