@@ -52,21 +52,19 @@ namespace dorbenor.skladnikiplac
                 Time czasPracyZdalnejWyciety = Time.Zero;
                 KalkulatorPlanu kalkPlanu = new KalkulatorPlanu(element.Pracownik);
                 kalkPlanu.LoadOkres(okres);
+                // Each cut day counts 480 minutes (8 h) times the working-time fraction.
+                // Example: fraction 0.5 gives 240 minutes.
                 Time calyDzien = new Time((int)(480 * historia.Etat.Zaszeregowanie.Wymiar.Value));
                 foreach (Date dzien in okres)
                     if (kalkPlanu[dzien].Definicja.Typ == TypDnia.Pracy)
                     {
                         if (!element.Pracownik[dzien].Etat.Okres.Contains(dzien))
                         {
-                            // Each cut day counts 480 minutes (8 h) times the working-time
-                            // fraction. Example: fraction 0.5 gives 240 minutes.
-                            double wyciety = 480 * historia.Etat.Zaszeregowanie.Wymiar.Value;
-                            czasPracyZdalnejWyciety += new Time((int)wyciety);
+                            czasPracyZdalnejWyciety += calyDzien;
                         }
                         else if (!element.Okres.Contains(dzien))
                         {
-                            double wyciety = 480 * historia.Etat.Zaszeregowanie.Wymiar.Value;
-                            czasPracyZdalnejWyciety += new Time((int)wyciety);
+                            czasPracyZdalnejWyciety += calyDzien;
                         }
                         else
                         {
