@@ -56,7 +56,7 @@ namespace dorbenor.skladnikiplac
                 // so both end up at plan hours.
                 double skladnikCzasHours = czasPracyWorker.Praca.Czas.TotalHours - czasPracyWorker.Odchylka.Plus.TotalHours + czasPracyWorker.Odchylka.Minus.TotalHours;
 
-                // Unlike the older variant, the norm is taken over the whole element period, so
+                // As in the older variant, the norm is taken over the whole element period, so
                 // the rate stays the same across history records.
                 Time normaZdalnej = KalkulatorKodeksowy.Norma(element.Okres).Czas * historia.Etat.Zaszeregowanie.Wymiar.Value;
                 decimal stawka = element.DodHistoria.Podstawa.Value / (decimal)normaZdalnej.TotalHours;
